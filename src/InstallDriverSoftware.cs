@@ -641,9 +641,7 @@ namespace IXVEVO.SMBInstaller
             // && short-circuits, so the queue lookup runs only when creating the queue failed.
             bool alreadyInstalled = install.Result == PsdrResult.FailedToCreatePrintQueue && IsPrintQueueAlreadyInstalled();
 
-            // Unlike InstallPrintDriverSoftware, PrintQueueAlreadyExists is not treated as success
-            // here.
-            if (install.Result == PsdrResult.Success || alreadyInstalled)
+            if (install.Result == PsdrResult.Success || install.Result == PsdrResult.PrintQueueAlreadyExists || alreadyInstalled)
             {
                 _log.Debug("Driver installation is successful. Response is " + install.Result.ToString());
                 installCompleted = true;
