@@ -58,23 +58,17 @@ namespace IXVEVO.SMBInstaller.Tests
             Assert.True(File.Exists(Path.Combine(DownloadManager.DownloadsPath, "IXVEVO-DQEX5.exe")));
         }
 
-        [Theory]
-        [InlineData(false)]
-        [InlineData(true)]
-        public void DownloadUFDAndDownloadPSA_PutTheFaxPackageInTheDownloadsFolder(bool psa)
+        [Fact]
+        public void DownloadUFDAndDownloadPSA_PutTheFaxPackageInTheDownloadsFolder()
         {
             AppData.SelectedUFDPackageForDownload = Package("IXVEVO-UFDInstall.exe");
+            string package = Path.Combine(DownloadManager.DownloadsPath, "IXVEVO-UFDInstall.exe");
 
-            if (psa)
-            {
-                Installer.DownloadPSA();
-            }
-            else
-            {
-                Installer.DownloadUFD();
-            }
-
-            Assert.True(File.Exists(Path.Combine(DownloadManager.DownloadsPath, "IXVEVO-UFDInstall.exe")));
+            Installer.DownloadUFD();
+            Assert.True(File.Exists(package));
+            File.Delete(package);
+            Installer.DownloadPSA();
+            Assert.True(File.Exists(package));
         }
 
         [Theory]
@@ -93,14 +87,25 @@ namespace IXVEVO.SMBInstaller.Tests
             Assert.Contains(100, Progress);
         }
 
+        /// <summary>
+        /// The failure runs the package that DownloadPSA downloaded: 87 maps to its reason only
+        /// when the installer did start.
+        /// </summary>
         [Theory]
-        [InlineData("127.0.0.1", true, null)]
-        [InlineData(null, false, "[ERROR_INVALID_PARAMETER-87L]")]
-        public void InstallFaxDriverSoftware_RunsTheDownloadedFaxPackage(string ipAddress, bool installed, string failure)
+        [InlineData("127.0.0.1", false, true, null)]
+        [InlineData(null, true, false, "[ERROR_INVALID_PARAMETER-87L]")]
+        public void InstallFaxDriverSoftware_RunsTheDownloadedFaxPackage(string ipAddress, bool psa, bool installed, string failure)
         {
             AppData.SelectedPrinter.IpAddress = ipAddress == null ? null : IPAddress.Parse(ipAddress);
             AppData.SelectedUFDPackageForDownload = Package("IXVEVO-UFDInstall.exe");
-            Installer.DownloadUFD();
+            if (psa)
+            {
+                Installer.DownloadPSA();
+            }
+            else
+            {
+                Installer.DownloadUFD();
+            }
             Downloaded("IXVEVO-UFDInstall.exe");
 
             Assert.Equal(installed, Installer.InstallFaxDriverSoftware());
