@@ -735,10 +735,10 @@ namespace IXVEVO.SMBInstaller
                     var (startProgress, endProgress) = getInstallUSSStartProgressAndEndProgress();
                     _log.Debug($"[InstallUSSDriverForConsumer] Progress starts at {startProgress} and ends at {endProgress} for USS Installation");
 
-                    // The task is not awaited. It adds one point every 10 s, checks every 2 s, and
-                    // stops at endProgress or when the second process exits. It then jumps to
-                    // endProgress if the end had not been reached.
-                    _ = Task.Run(async () =>
+                    // The exit handler awaits the task. It adds one point every 10 s, checks every
+                    // 2 s, and stops at endProgress or when the second process exits. It then jumps
+                    // to endProgress if the end had not been reached.
+                    var progressTask = Task.Run(async () =>
                     {
                         // Starting the progress from start( at first EXE)
                         int progress = startProgress; 
@@ -785,12 +785,14 @@ namespace IXVEVO.SMBInstaller
         
 
                     Process secondProcess = null;
+                    bool launcherExited = false;
                     // Polls the process list every 500 ms until a process whose name contains the
-                    // second installer's name appears. No timeout is applied, so this waits as
-                    // long as that process fails to show.
-                    while (secondProcess == null)
+                    // second installer's name appears, or the launcher has exited without it. The
+                    // exit is read before the lookup, so an installer started just before is found.
+                    while (secondProcess == null && !launcherExited)
                     {
                         await Task.Delay(500);
+                        launcherExited = process.HasExited;
                         secondProcess = Process.GetProcesses()
                             .FirstOrDefault(p => p.ProcessName.Contains("IXVEVO-DQEX5"));
                     }
@@ -816,9 +818,11 @@ namespace IXVEVO.SMBInstaller
                                 _log.Debug("[InstallUSSDriverForConsumer] USS Installation failed. Failure Reason: - " + _appInstanceData.DriverFailureResponse.ToString()); 
                             }
 
-                            // Setting this flag stops the progress task. The bar is then set 3
-                            // points past endProgress, for example 97 + 3 = 100 or 47 + 3 = 50.
+                            // Setting this flag stops the progress task, whose last message comes
+                            // first. The bar is then set 3 points past endProgress, for example
+                            // 97 + 3 = 100 or 47 + 3 = 50.
                             secondProcessExited = true;
+                            await progressTask;
                             // Progress at completion of second EXE (endProgress + 3%)
                             var downloadMessage = new DownloadMessage
                             {
@@ -836,6 +840,7 @@ namespace IXVEVO.SMBInstaller
                     }
 
                     _log.Debug("[InstallUSSDriverForConsumer] Second EXE not found.");
+                    secondProcessExited = true;
                     return false;
                 }
             }
@@ -864,8 +869,8 @@ namespace IXVEVO.SMBInstaller
             int firstExitCode = 0, secondExitCode = 0;
 
             var arguments = _appInstanceData.SelectedPrinter.IsUsbPrinter
-                ? "/user " + user + " " + "/webpack -Client=Client=KarnakLite/HPUFD -ClientId=WinSwSetup20"
-                : "/user " + user + " /webpack -Client=Client=KarnakLite/HPUFD -ClientId=WinSwSetup20" + " -DevIpAddress=" + ipAddress;
+                ? "/user \"" + user + "\" " + "/webpack -Client=Client=KarnakLite/HPUFD -ClientId=WinSwSetup20"
+                : "/user \"" + user + "\" /webpack -Client=Client=KarnakLite/HPUFD -ClientId=WinSwSetup20" + " -DevIpAddress=" + ipAddress;
 
             try
             {
@@ -943,21 +948,31 @@ namespace IXVEVO.SMBInstaller
 
                 // Now start listening for the second EXE
                 Process secondProcess = null;
-                // Polls every 500 ms, with no timeout, until a process whose name contains the fax
-                // installer's name is running.
-                while (secondProcess == null)
+                bool launcherExited = false;
+                // Polls every 500 ms until a process whose name contains the fax installer's name
+                // is running, or the launcher has exited without it.
+                while (secondProcess == null && !launcherExited)
                 {
                     await Task.Delay(500);
+                    launcherExited = firstProcess.HasExited;
                     secondProcess = Process.GetProcesses()
                         .FirstOrDefault(p => p.ProcessName.Contains("IXVEVO-UFDInstall"));
                 }
 
+                if (secondProcess == null)
+                {
+                    _log.Debug("[InstallUFDDriverForConsumer] Second EXE not found.");
+                    secondProcessExited = true;
+                    return false;
+                }
+
                 secondProcess.EnableRaisingEvents = true;
                 var tcs = new TaskCompletionSource<bool>();
-                secondProcess.Exited += (sender, e) =>
+                secondProcess.Exited += async (sender, e) =>
                 {
                     secondExitCode = secondProcess.ExitCode;
                     secondProcessExited = true;
+                    await progressTask;
 
                     var finalProgress = new DownloadMessage { ProgressPercentage = 100 };
                     _eventAggregator.PublishOnUIThread(finalProgress);
@@ -1355,11 +1370,13 @@ namespace IXVEVO.SMBInstaller
                         // Second EXE logic
                         
                         Process secondProcess = null;
+                        bool launcherExited = false;
                         // Thread.Sleep is used because this method is synchronous. It polls every
-                        // 500 ms, with no timeout.
-                        while (secondProcess == null)
+                        // 500 ms until the installer runs or the launcher has exited without it.
+                        while (secondProcess == null && !launcherExited)
                         {
                             Thread.Sleep(500);
+                            launcherExited = process.HasExited;
                             var processes = Process.GetProcesses();
                             secondProcess = processes.FirstOrDefault(p => p.ProcessName.Contains("IXVEVO-DQEX5"));
                         }
@@ -1395,6 +1412,7 @@ namespace IXVEVO.SMBInstaller
                         else
                         {
                             _log.Debug("Second EXE not found.");
+                            secondProcessExited = true;
                             return -1;
                         }
                     }
@@ -1428,8 +1446,8 @@ namespace IXVEVO.SMBInstaller
             var ipAddress = _appInstanceData.SelectedPrinter.IpAddress?.ToString();
             int secondExitCode = 0; int firstExitCode = 0;
             var arguments = _appInstanceData.SelectedPrinter.IsUsbPrinter
-                ? "   /user " + user + "   /webpack  -Client=SMBInstaller/HPUFD -ClientId=WinSwSetup20"
-                : "   /user " + user + "   /webpack  -Client=SMBInstaller/HPUFD -ClientId=WinSwSetup20" + " -DevIpAddress=" + ipAddress;
+                ? "   /user \"" + user + "\"   /webpack  -Client=SMBInstaller/HPUFD -ClientId=WinSwSetup20"
+                : "   /user \"" + user + "\"   /webpack  -Client=SMBInstaller/HPUFD -ClientId=WinSwSetup20" + " -DevIpAddress=" + ipAddress;
 
             try
             {
@@ -1499,12 +1517,14 @@ namespace IXVEVO.SMBInstaller
                             }
                         });
 
-                        while (secondProcess == null)
+                        bool launcherExited = false;
+                        while (secondProcess == null && !launcherExited)
                         {
                             Thread.Sleep(500);
+                            launcherExited = process.HasExited;
                             var processes = Process.GetProcesses();
-                            // Polls every 500 ms, with no timeout, until a process whose name
-                            // contains the fax installer's name is running.
+                            // Polls every 500 ms until a process whose name contains the fax
+                            // installer's name is running, or the launcher has exited without it.
                             secondProcess = processes.FirstOrDefault(p => p.ProcessName.Contains("IXVEVO-UFDInstall"));
                         }
 
@@ -1538,6 +1558,7 @@ namespace IXVEVO.SMBInstaller
                         else
                         {
                             _log.Debug("Second EXE not found (fax installation).");
+                            secondProcessExited = true;
                             return -1;
                         }
                     }

@@ -61,6 +61,34 @@ namespace IXVEVO.SMBInstaller.Tests
             Assert.False(Installer.InstallScanDriverSoftware());
         }
 
+        /// <summary>
+        /// A launcher that exits without starting the installer that the install waits for (here
+        /// the stand-in under another name) fails the install, in each flow, within the time given.
+        /// </summary>
+        [Fact]
+        public async Task Installs_FailWhenTheLauncherStartsNoInstaller()
+        {
+            string launcher = Path.Combine(Path.GetDirectoryName(QueuesFile), "Launcher.exe");
+            File.Copy(StandIn("IXVEVO-DQEX5.exe"), launcher);
+            AppData.SelectedPackageForDownload = new SoftwarePackage { DownloadUri = new Uri(launcher), SizeMb = 10 };
+            AppData.SelectedUSSPackageForDownload = AppData.SelectedPackageForDownload;
+            AppData.SelectedUFDPackageForDownload = AppData.SelectedPackageForDownload;
+            Installer.DownloadUSS();
+            Installer.DownloadUFD();
+            AppData.DownloadedPackageFilePath = Downloaded("Launcher.exe");
+
+            Assert.False(await Ended(Task.Run(() => Installer.InstallScanDriverSoftware())));
+            Assert.False(await Ended(Task.Run(() => Installer.InstallFaxDriverSoftware())));
+            Assert.False(await Ended(Installer.InstallUSSDriverForConsumer()));
+            Assert.False(await Ended(Installer.InstallUFDDriverForConsumer()));
+        }
+
+        private static async Task<bool> Ended(Task<bool> install)
+        {
+            Assert.Same(install, await Task.WhenAny(install, Task.Delay(TimeSpan.FromSeconds(30))));
+            return install.Result;
+        }
+
         [Fact]
         public void RetryUSSDeviceInstallationFailure_FailsWithoutAnInstalledDeviceSetup()
         {
