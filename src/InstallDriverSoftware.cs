@@ -76,7 +76,7 @@ namespace IXVEVO.SMBInstaller
                 hpSmartAppStackType = StackType.UpdStack
             };
             PrintScanDoctor printScan = new PrintScanDoctor(configSettings);
-            PsdrInstallRequest installreq = new PsdrInstallRequest();
+            PsdrInstallRequest installReq = new PsdrInstallRequest();
 
             // if not usb print queue
             if (!_appInstanceData.SelectedPrinter.IsUsbPrinter)
@@ -84,12 +84,12 @@ namespace IXVEVO.SMBInstaller
                 // Only network printers reach this line. A USB printer has no IP address or UUID
                 // to send.
                 var ipAddress = _appInstanceData.SelectedPrinter.IpAddress.ToString();
-                installreq.IpAddress = ipAddress;
+                installReq.IpAddress = ipAddress;
                 // FormatUuid throws if the UUID is empty or not 32 hex digits once dashes are
                 // removed. That exception leaves this method before the progress task starts.
                 var uuId =  FormatUuid(_appInstanceData.SelectedPrinter.Uuid);
                 _log.Debug("The UUID of the device is " + uuId.ToString());
-                installreq.UUId = uuId;
+                installReq.UUId = uuId;
             }
 
             // Start the estimated time calculation
@@ -148,7 +148,7 @@ namespace IXVEVO.SMBInstaller
             {
                 await Task.Run(() =>
                 {
-                    response = printScan.InstallPrinterDevice(installreq);
+                    response = printScan.InstallPrinterDevice(installReq);
                 });
 
                 // The queue name is saved before the result is checked.
@@ -400,11 +400,11 @@ namespace IXVEVO.SMBInstaller
                 // USB queues have no UUID to match on. The match is a case-insensitive substring
                 // of the friendly name, so the first queue whose name contains the display name
                 // wins.
-                string InstanceID = _appInstanceData.SelectedPrinter.DisplayName;
+                string displayName = _appInstanceData.SelectedPrinter.DisplayName;
                 alreadyInstalledPrintQueue = alreadyInstalledPrintQueueList
                     .FirstOrDefault(p =>
                         p.FriendlyName != null &&
-                        p.FriendlyName.IndexOf(InstanceID, StringComparison.OrdinalIgnoreCase) >= 0);
+                        p.FriendlyName.IndexOf(displayName, StringComparison.OrdinalIgnoreCase) >= 0);
             }
             else
             {
@@ -466,11 +466,11 @@ namespace IXVEVO.SMBInstaller
 
             PrintQueue alreadyInstalledPrintQueue = null;
             
-            string InstanceID = _appInstanceData.SelectedPrinter.DisplayName;
+            string displayName = _appInstanceData.SelectedPrinter.DisplayName;
             alreadyInstalledPrintQueue = alreadyInstalledPrintQueueList
                 .FirstOrDefault(p =>
                     p.FriendlyName != null &&
-                    p.FriendlyName.IndexOf(InstanceID, StringComparison.OrdinalIgnoreCase) >= 0);
+                    p.FriendlyName.IndexOf(displayName, StringComparison.OrdinalIgnoreCase) >= 0);
 
             if (alreadyInstalledPrintQueue != null)
             {
@@ -529,10 +529,10 @@ namespace IXVEVO.SMBInstaller
             }
 
 
-            string InstanceID = _appInstanceData.SelectedPrinter.DeviceId;
+            string deviceId = _appInstanceData.SelectedPrinter.DeviceId;
             alreadyInstalledPrintQueue = alreadyInstalledPrintQueueList
                 .FirstOrDefault(p =>
-                    p.CompatibleIDs == InstanceID);
+                    p.CompatibleIDs == deviceId);
             if (alreadyInstalledPrintQueue != null)
             {
                 // The driver name is compared without regard to case. Any other driver on the
@@ -645,11 +645,11 @@ namespace IXVEVO.SMBInstaller
             {
                 _log.Debug("Driver installation is successful. Response is " + install.Result.ToString());
                 installCompleted = true;
-                var downloadUSSMessage = new DownloadMessage
+                var downloadMessage = new DownloadMessage
                 {
                     ProgressPercentage = finalTarget
                 };
-                _eventAggregator.PublishOnUIThread(downloadUSSMessage);
+                _eventAggregator.PublishOnUIThread(downloadMessage);
                 // When print is the last step, the bar stays at 100 for 1.5 s before returning, so
                 // the UI shows completion before the next view appears.
                 if (finalTarget == 100) {
@@ -1320,7 +1320,7 @@ namespace IXVEVO.SMBInstaller
                         _ = Task.Run(() =>
                         {
                             int progress = 0;
-                            Stopwatch secondTimer = new Stopwatch();
+                            Stopwatch slowIncrementTimer = new Stopwatch();
 
                             // Runs until the second installer's Exited handler sets the flag. The
                             // handler then also publishes 100.
@@ -1344,16 +1344,16 @@ namespace IXVEVO.SMBInstaller
                                     progress = Math.Min(progress, maxSimulatedProgress);
 
                                     // Start the 30-second timer when reaching 96%
-                                    if (progress == maxSimulatedProgress && !secondTimer.IsRunning)
+                                    if (progress == maxSimulatedProgress && !slowIncrementTimer.IsRunning)
                                     {
-                                        secondTimer.Start();
+                                        slowIncrementTimer.Start();
                                     }
                                 }
-                                else if (secondTimer.Elapsed.TotalSeconds >= 30 && progress < 99)
+                                else if (slowIncrementTimer.Elapsed.TotalSeconds >= 30 && progress < 99)
                                 {
                                     // Slow increment to 99% after reaching 96%, increment by 1 every 30 seconds
                                     progress += 1;
-                                    secondTimer.Restart();
+                                    slowIncrementTimer.Restart();
                                 }
 
                                 // Update progress on the UI
@@ -1393,11 +1393,11 @@ namespace IXVEVO.SMBInstaller
                                 _log.Debug($"Second process exit code: {secondExitCode}");
                                 secondProcessExited = true; // Signal the progress task to stop
 
-                                var downloadUSSMessage1 = new DownloadUSSMessage
+                                var downloadUSSMessage = new DownloadUSSMessage
                                 {
                                     ProgressPercentage = 100 // Ensure it is 100% at the end
                                 };
-                                this._eventAggregator.PublishOnUIThread(downloadUSSMessage1);
+                                this._eventAggregator.PublishOnUIThread(downloadUSSMessage);
                                 _log.Debug($"Installation complete.");
 
                             };
@@ -1536,11 +1536,11 @@ namespace IXVEVO.SMBInstaller
                                 secondExitCode = secondProcess.ExitCode;
                                 secondProcessExited = true; // Signal the progress task to stop
                                 // Force the final progress
-                                var downloadUSSMessage1 = new DownloadUSSMessage
+                                var downloadUSSMessage = new DownloadUSSMessage
                                 {
                                     ProgressPercentage = 100 // Ensure it is 100% at the end
                                 };
-                                _eventAggregator.PublishOnUIThread(downloadUSSMessage1);
+                                _eventAggregator.PublishOnUIThread(downloadUSSMessage);
 
                                 _log.Debug($"Second process exit code for fax: {secondExitCode}");
                                 if (secondExitCode != 0)
@@ -1776,11 +1776,11 @@ namespace IXVEVO.SMBInstaller
             if (response.Result == PsdrResult.Success || response.Result == PsdrResult.PrintQueueAlreadyExists || alreadyInstalled)
             {
                 _log.Debug($"Driver installation successful: {response.Result}");
-                var downloadUSSMessage = new DownloadMessage
+                var downloadMessage = new DownloadMessage
                 {
                     ProgressPercentage = isNewFlow ? 33 : 100
                 };
-                _eventAggregator.PublishOnUIThread(downloadUSSMessage);
+                _eventAggregator.PublishOnUIThread(downloadMessage);
                 return true;
             }
 
