@@ -88,7 +88,7 @@ namespace IXVEVO.SMBInstaller
                 // FormatUuid throws if the UUID is empty or not 32 hex digits once dashes are
                 // removed. That exception leaves this method before the progress task starts.
                 var uuId =  FormatUuid(_appInstanceData.SelectedPrinter.Uuid);
-                _log.Debug("The UUID of the device is " + uuId.ToString());
+                _log.Debug("The UUID of the device is " + uuId);
                 installReq.UUId = uuId;
             }
 
@@ -271,8 +271,7 @@ namespace IXVEVO.SMBInstaller
         /// </summary>
         public bool InstallScanDriverSoftware()
         {
-            int result = -1;
-            result = this.InstallUSS(this.appToLaunch);
+            int result = this.InstallUSS(this.appToLaunch);
 
             if (result == 0)
             {
@@ -411,7 +410,7 @@ namespace IXVEVO.SMBInstaller
                 // The UUID is put into the same 8-4-4-4-12 form as ContainerID, because the
                 // comparison below is an exact string equality.
                 var containerID = FormatUuid(_appInstanceData.SelectedPrinter.Uuid);
-                _log.Debug("The UUID of the device is " + containerID.ToString());
+                _log.Debug("The UUID of the device is " + containerID);
                 alreadyInstalledPrintQueue = alreadyInstalledPrintQueueList
                     .FirstOrDefault(p => p.ContainerID == containerID);
             }
@@ -577,7 +576,7 @@ namespace IXVEVO.SMBInstaller
             var ipAddress = _appInstanceData.SelectedPrinter.IpAddress.ToString();
             installReq.IpAddress = ipAddress;
             var uuId = FormatUuid(_appInstanceData.SelectedPrinter.Uuid);
-            _log.Debug("The UUID of the device is " + uuId.ToString());
+            _log.Debug("The UUID of the device is " + uuId);
             installReq.UUId = uuId;
           
 
@@ -815,7 +814,7 @@ namespace IXVEVO.SMBInstaller
                             if (secondExitCode != 0)
                             {
                                 _appInstanceData.DriverFailureResponse = GetScanResultMessage(secondExitCode);
-                                _log.Debug("[InstallUSSDriverForConsumer] USS Installation failed. Failure Reason: - " + _appInstanceData.DriverFailureResponse.ToString()); 
+                                _log.Debug("[InstallUSSDriverForConsumer] USS Installation failed. Failure Reason: - " + _appInstanceData.DriverFailureResponse); 
                             }
 
                             // Setting this flag stops the progress task, whose last message comes
@@ -1292,7 +1291,7 @@ namespace IXVEVO.SMBInstaller
                                 firstExitCode = process.ExitCode;
                                 _log.Debug($"First process exit code: {firstExitCode}");
                             }
-                            catch (System.InvalidOperationException ex) {
+                            catch (InvalidOperationException ex) {
                                 _log.Error($"Error accessing exit code: {ex.Message}");
                             }
                         };
@@ -1473,7 +1472,7 @@ namespace IXVEVO.SMBInstaller
                                 firstExitCode = process.ExitCode;
                                 _log.Debug($"First process exit code for fax: {firstExitCode}");
                             }
-                            catch (System.InvalidOperationException ex)
+                            catch (InvalidOperationException ex)
                             {
                                 _log.Error($"Error accessing exit code for fax installation: {ex.Message}");
                             }
@@ -1688,8 +1687,7 @@ namespace IXVEVO.SMBInstaller
                 case 20002:
                     return "[ERROR_NETWORK_DEVICE_INSTALLATION_FAILED]";
                 default:
-                    string LastErrorMessage = GetWin32ErrorMessage(result);
-                    return "[" + LastErrorMessage + "]";
+                    return "[" + GetWin32ErrorMessage(result) + "]";
 
             }
         }
