@@ -40,9 +40,8 @@ namespace IXVEVO.SMBInstaller.Contracts
         /// </summary>
         void DownloadUFD();
         /// <summary>
-        /// Unlike DownloadUSS and DownloadUFD, this member carries no summary. Like them it returns
-        /// nothing, so a caller cannot learn from the call itself whether the download happened or
-        /// failed.
+        /// Like DownloadUSS and DownloadUFD, this returns nothing, so a caller cannot learn from the
+        /// call itself whether the download happened or failed.
         /// </summary>
         void DownloadPSA();
 
