@@ -1382,6 +1382,7 @@ namespace IXVEVO.SMBInstaller
 
                         if (secondProcess != null)
                         {
+                            var exitHandled = new TaskCompletionSource<bool>();
                             secondProcess.EnableRaisingEvents = true;
                             secondProcess.Exited += (sender, e) => {
                                 secondExitCode = secondProcess.ExitCode;
@@ -1398,12 +1399,14 @@ namespace IXVEVO.SMBInstaller
                                 };
                                 this._eventAggregator.PublishOnUIThread(downloadUSSMessage);
                                 _log.Debug($"Installation complete.");
-
+                                exitHandled.SetResult(true);
                             };
 
                             // WaitForExit blocks until the second installer ends. secondExitCode
-                            // is set in the Exited handler.
+                            // is set in the Exited handler, which may still run on another thread
+                            // when WaitForExit returns, so its end is waited for too.
                             secondProcess.WaitForExit();
+                            exitHandled.Task.Wait();
                             _log.Debug($"Second process exit code: {firstExitCode}");
                             return secondExitCode;
 
@@ -1530,6 +1533,7 @@ namespace IXVEVO.SMBInstaller
                         if (secondProcess != null)
                         {
                             // Second EXE logic
+                            var exitHandled = new TaskCompletionSource<bool>();
                             secondProcess.EnableRaisingEvents = true;
                             secondProcess.Exited += (sender, e) => {
                                 secondExitCode = secondProcess.ExitCode;
@@ -1548,9 +1552,13 @@ namespace IXVEVO.SMBInstaller
                                 }
 
                                 _log.Debug("Fax Installation complete.");
+                                exitHandled.SetResult(true);
                             };
 
+                            // The Exited handler sets secondExitCode and may still run on another
+                            // thread when WaitForExit returns, so its end is waited for too.
                             secondProcess.WaitForExit();
+                            exitHandled.Task.Wait();
                             _log.Debug($"Second process exit code for fax: {firstExitCode}");
                             return secondExitCode;
                         }
