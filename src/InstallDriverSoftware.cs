@@ -94,9 +94,6 @@ namespace IXVEVO.SMBInstaller
 
             // Start the estimated time calculation
             double estimatedInstallationTimeInSeconds = 240; // Estimated time in seconds (can be adjusted)
-            // This value is not read later. If no package has been downloaded yet,
-            // _totalPackageSize is 0 and this gives 0.
-            double estimatedSpeedBytesPerSecond = _totalPackageSize / estimatedInstallationTimeInSeconds;
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
 
@@ -394,7 +391,7 @@ namespace IXVEVO.SMBInstaller
                 return false;
             }
 
-            PrintQueue alreadyInstalledPrintQueue = null;
+            PrintQueue alreadyInstalledPrintQueue;
             if (_appInstanceData.SelectedPrinter.IsUsbPrinter) {
                 // USB queues have no UUID to match on. The match is a case-insensitive substring
                 // of the friendly name, so the first queue whose name contains the display name
@@ -463,7 +460,7 @@ namespace IXVEVO.SMBInstaller
             }
 
 
-            PrintQueue alreadyInstalledPrintQueue = null;
+            PrintQueue alreadyInstalledPrintQueue;
             
             string displayName = _appInstanceData.SelectedPrinter.DisplayName;
             alreadyInstalledPrintQueue = alreadyInstalledPrintQueueList
@@ -517,7 +514,7 @@ namespace IXVEVO.SMBInstaller
             }
 
 
-            PrintQueue alreadyInstalledPrintQueue = null;
+            PrintQueue alreadyInstalledPrintQueue;
             // The loop only writes every queue's name, container ID and compatible IDs to the log,
             // so a failed match can be diagnosed.
             foreach (PrintQueue queue in alreadyInstalledPrintQueueList)
@@ -1376,8 +1373,7 @@ namespace IXVEVO.SMBInstaller
                         {
                             Thread.Sleep(500);
                             launcherExited = process.HasExited;
-                            var processes = Process.GetProcesses();
-                            secondProcess = processes.FirstOrDefault(p => p.ProcessName.Contains("IXVEVO-DQEX5"));
+                            secondProcess = Process.GetProcesses().FirstOrDefault(p => p.ProcessName.Contains("IXVEVO-DQEX5"));
                         }
 
                         if (secondProcess != null)
@@ -1398,7 +1394,7 @@ namespace IXVEVO.SMBInstaller
                                     ProgressPercentage = 100 // Ensure it is 100% at the end
                                 };
                                 this._eventAggregator.PublishOnUIThread(downloadUSSMessage);
-                                _log.Debug($"Installation complete.");
+                                _log.Debug("Installation complete.");
                                 exitHandled.SetResult(true);
                             };
 
@@ -1524,10 +1520,9 @@ namespace IXVEVO.SMBInstaller
                         {
                             Thread.Sleep(500);
                             launcherExited = process.HasExited;
-                            var processes = Process.GetProcesses();
                             // Polls every 500 ms until a process whose name contains the fax
                             // installer's name is running, or the launcher has exited without it.
-                            secondProcess = processes.FirstOrDefault(p => p.ProcessName.Contains("IXVEVO-UFDInstall"));
+                            secondProcess = Process.GetProcesses().FirstOrDefault(p => p.ProcessName.Contains("IXVEVO-UFDInstall"));
                         }
 
                         if (secondProcess != null)
